@@ -25,30 +25,27 @@ namespace ObmeTia
             var top=new StackPanel(){Margin=new Thickness(14,20,14,8)};
             DockPanel.SetDock(top,Dock.Top);left.Children.Add(top);
             top.Children.Add(T("RalvaTor",24,FontWeights.SemiBold,Brushes.Black,6,0,0,18));
-            // A new conversation resets the selection and the message area, but sends nothing
-            // until the first message.
-            top.Children.Add(ActionButton("＋  新对话",async()=>{current=null;conversations.SelectedItem=null;messages.Children.Clear();messages.Children.Add(T("从哪里开始？",28,FontWeights.SemiBold,Brushes.SlateGray,15,120,0,0));UpdateBusy();}));
+            // A new conversation asks for its title, is created on the server and opened.
+            top.Children.Add(ActionButton("＋  新对话",NewConversation));
             top.Children.Add(ActionButton("▤  文件中转",OpenLibrary));
             top.Children.Add(ActionButton("◷  运行中的任务",ShowTasks));
-            // Whether archived conversations are listed follows the open conversation's archived
-            // flag. With none open, the plain list is fetched.
-            top.Children.Add(ActionButton("▣  归档 / 最近对话",async()=>{var query="/conversations"+(Json.B(current??new Dictionary<string,object>(),"archived")?"?archived=true":"");var res=await api.GetAsync(query);conversations.ItemsSource=Json.L(res,"conversations");}));
+            // Each press switches the list between archived and recent conversations.
+            top.Children.Add(ActionButton("▣  归档 / 最近对话",ToggleArchive));
             search.Margin=new Thickness(0,16,0,12);search.Padding=new Thickness(9);
             search.ToolTip="搜索对话内容、标题、标签";top.Children.Add(search);
             search.TextChanged+=(s,e)=>{searchDelay.Stop();searchDelay.Start();};
             // Debounced search: each keystroke restarts the timer, and only the final text is
             // queried. Queries under two characters are ignored and leave the current list
             // unchanged.
-            searchDelay.Tick+=async(s,e)=>{searchDelay.Stop();var q=search.Text.Trim();if(q.Length<2)return;var res=await api.GetAsync("/conversations/search?q="+Uri.EscapeDataString(q));conversations.ItemsSource=Json.L(res,"conversations");};
+            searchDelay.Tick+=async(s,e)=>{searchDelay.Stop();var q=search.Text.Trim();if(q.Length<2)return;await LoadConversations();};
             var bottom=new StackPanel(){Margin=new Thickness(14)};
             DockPanel.SetDock(bottom,Dock.Bottom);left.Children.Add(bottom);
             bottom.Children.Add(ActionButton("账户与服务",Account));
-            // Server logout errors are swallowed, so the local sign-out always proceeds. The
-            // origin is kept and the second setting is cleared before returning to the login
-            // window.
-            bottom.Children.Add(ActionButton("退出登录",async()=>{try{if(api!=null)await api.PostAsync("/auth/logout",new Dictionary<string,object>());}catch{}Settings.Save(api==null?null:api.Origin,null);new LoginWindow().Show();Close();}));
+            // Logout ends the stream, posts the logout and shows the login screen in this window,
+            // even when the post fails.
+            bottom.Children.Add(ActionButton("退出登录",Logout));
             conversations.BorderThickness=new Thickness(0);conversations.Background=Brushes.Transparent;conversations.Margin=new Thickness(10,0,10,0);
-            conversations.SelectionChanged+=async(s,e)=>{if(conversations.SelectedItem is Dictionary<string,object> c)await Load(Json.S(c,"id",""));};
+            conversations.SelectionChanged+=Conversations_SelectionChanged;
             left.Children.Add(conversations);
             var right=new DockPanel();Grid.SetColumn(right,1);shell.Children.Add(right);
             var title=new DockPanel(){Margin=new Thickness(24,20,24,14)};DockPanel.SetDock(title,Dock.Top);right.Children.Add(title);
@@ -123,7 +120,7 @@ namespace ObmeTia
             AddMenu(menu,Json.B(c,"favorite")?"取消收藏":"收藏",async()=>{var favorite=!Json.B(c,"favorite");await api.PatchAsync("/conversations/"+id,new Dictionary<string,object>{{"favorite",favorite}});c["favorite"]=favorite;});
             // Tags are split on commas, trimmed, and emptied entries are dropped. "a, ,b" is saved
             // as ["a","b"].
-            AddMenu(menu,"设置标签",async()=>{var tags=Prompt("标签","用逗号分隔",string.Join(",",Json.L(c,"tags").ConvertAll(x=>x.ToString()).ToArray()));if(tags!=null){var values=tags.Split(',').Select(x=>x.Trim()).Where(x=>x.Length>0).ToArray();await api.PatchAsync("/conversations/"+id,new Dictionary<string,object>{{"tags",values}});c["tags"]=values;}});
+            AddMenu(menu,"设置标签",async()=>{var tags=Prompt("标签","用逗号分隔",string.Join(",",Array.ConvertAll(Json.A(c,"tags"),x=>x.ToString())));if(tags!=null){var values=tags.Split(',').Select(x=>x.Trim()).Where(x=>x.Length>0).ToArray();await api.PatchAsync("/conversations/"+id,new Dictionary<string,object>{{"tags",values}});c["tags"]=values;}});
             AddMenu(menu,Json.B(c,"archived")?"恢复对话":"归档对话",async()=>{var archived=!Json.B(c,"archived");await api.PatchAsync("/conversations/"+id,new Dictionary<string,object>{{"archived",archived}});c["archived"]=archived;});
             AddMenu(menu,"导出 Markdown",async()=>{var resource=await api.GetAsync("/conversations/"+id+"/export");string text=Json.S(resource,"markdown",null);if(text!=null){var sfd=new Microsoft.Win32.SaveFileDialog(){FileName=Json.S(resource,"filename","conversation.md")};if(sfd.ShowDialog()==true)File.WriteAllText(sfd.FileName,text,Encoding.UTF8);}});
             plusMenu(menu);
@@ -149,10 +146,11 @@ namespace ObmeTia
             box.Children.Add(T("执行位置：日本服务器。此版本不执行本机命令；选择的附件将上传处理。",12,FontWeights.Normal,Brushes.SlateGray,0,0,0,10));
             // The server's returned fields are merged into the captured dictionary key by key. The
             // local state then matches what the server accepted, not just what was sent.
-            box.Children.Add(ActionButton("保存",async()=>{try{var resource=await client.PatchAsync("/conversations/"+Json.S(selected,"id",""),new Dictionary<string,object>{{"speed",(speed.SelectedItem as ComboBoxItem).Tag},{"verbosity",(verbosity.SelectedItem as ComboBoxItem).Tag},{"reasoning_summary",(summary.SelectedItem as ComboBoxItem).Tag},{"network_enabled",net.IsChecked==true},{"regional_search_enabled",regional.IsChecked==true}});foreach(var k in resource.Keys)selected[k]=resource[k];UpdateTitle();w.Close();}catch(Exception e){Alert(e.Message);}}));
-            // After the dialog closes, models are reloaded and the title refreshed. Errors here
+            box.Children.Add(ActionButton("保存",async()=>{try{var resource=await client.PatchAsync("/conversations/"+Json.S(selected,"id",""),new Dictionary<string,object>{{"model",SelectedModel()},{"effort",SelectedTag(effort)},{"speed",(speed.SelectedItem as ComboBoxItem).Tag},{"verbosity",(verbosity.SelectedItem as ComboBoxItem).Tag},{"reasoning_summary",(summary.SelectedItem as ComboBoxItem).Tag},{"network_enabled",net.IsChecked==true},{"regional_search_enabled",regional.IsChecked==true}});foreach(var k in resource.Keys)selected[k]=resource[k];UpdateTitle();w.Close();}catch(Exception e){Alert(e.Message);}}));
+            // After the dialog closes, the shared combo boxes leave it, models are reloaded, the
+            // open conversation's settings are applied again and the title refreshed. Errors here
             // are swallowed, so closing never raises an alert.
-            w.Closed+=async(s,e)=>{try{await LoadModels();UpdateTitle();}catch{}};
+            w.Closed+=async(s,e)=>{box.Children.Remove(model);box.Children.Remove(effort);box.Children.Remove(speed);try{await LoadCapabilities();ApplyConversationSettings();UpdateTitle();}catch{}};
             w.ShowDialog();
         }
         private ComboBox Choice(Panel box,string label,string[] labels,string[] values,string selected)
@@ -186,7 +184,7 @@ namespace ObmeTia
             if(current==null){Alert("请先选择或新建对话。");return;}
             // `active=false` with a limit of 30 requests recent tasks along with running ones.
             var res=await api.GetAsync("/tasks?conversation_id="+Json.S(current,"id","")+"&active=false&limit=30");
-            var list=Json.L(res,"tasks");
+            var list=Json.A(res,"tasks");
             var w=new Window(){Owner=this,Title="运行中的任务与记录",Width=700,Height=560,WindowStartupLocation=WindowStartupLocation.CenterOwner};
             var stack=new StackPanel(){Margin=new Thickness(18)};w.Content=new ScrollViewer(){Content=stack};
             foreach(var task in list){
@@ -194,7 +192,7 @@ namespace ObmeTia
                 var card=new StackPanel(){Margin=new Thickness(0,0,0,10)};
                 card.Children.Add(T(TaskLabel(status)+" · "+DateFromEpoch(Json.I(task,"updated_at"))+" · consensus="+Json.B(task,"consensus_applied"),12,FontWeights.Normal,Brushes.Gray));
                 var question=T(Json.S(task,"question",""),15,FontWeights.Normal,null,0,2,0,5);question.TextWrapping=TextWrapping.Wrap;card.Children.Add(question);
-                var answer=new TextBlock(){Text=Json.S(task,"answer","")??"运行中…",TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,8)};answer.Inlines.AddRange(MarkdownRenderer.Render(Json.S(task,"answer","") ?? "运行中…"));card.Children.Add(answer);
+                var answer=RichMessage.Build(Json.S(task,"answer","") ?? "运行中…",false);card.Children.Add(answer);
                 // Only running or queued tasks get a stop button. Any other status gets the
                 // continue action instead.
                 if(status=="running"||status=="queued"){var cancel=ActionButton("停止",async()=>{await api.PostAsync("/tasks/"+id+"/cancel",new Dictionary<string,object>());w.Close();});card.Children.Add(cancel);}
@@ -205,41 +203,10 @@ namespace ObmeTia
         }
         private void CancelStream()
         {
-            // Cancel the token before disposing it, so a running `StartStream` loop sees the
+            // Cancel the token before disposing it, so a running `StreamActiveTask` loop sees the
             // request and exits. Nulling the field lets the next stream create a fresh source.
             if(eventStream!=null){eventStream.Cancel();eventStream.Dispose();eventStream=null;}
             streamingId=null;
-        }
-        private async void StartStream()
-        {
-            // Capture the conversation, client and token so that a later switch of `this.current`
-            // or a replaced `eventStream` ends this loop. Each loop only serves the conversation
-            // it was started for.
-            var current=this.current;var client=api;var cts=eventStream;string cursor="0";
-            while(cts!=null&&!cts.IsCancellationRequested&&this.current==current)
-            {
-                try
-                {
-                    // The cursor starts at "0" and moves to each event's id, so a new subscription
-                    // resumes after the last event seen. If an event has no id, the previous
-                    // cursor is kept. Handlers run on the UI thread through the Dispatcher, and
-                    // `current` is passed so stale events can be recognised.
-                    await client.Stream("/conversations/"+Json.S(current,"id","")+"/events",cursor,async(kind,data)=>{CheckSequence(data);cursor=Json.S(data,"id",cursor);await Dispatcher.InvokeAsync(()=>HandleStreamEvent(kind,data,current));},
-                    async()=>{await Dispatcher.InvokeAsync(()=>{Status("回复已完整保存到服务器。");UpdateBusy();});});
-                    // A completed stream ends the loop. It only repeats while `Stream` neither
-                    // returns nor throws.
-                    return;
-                }
-                catch(Exception error)
-                {
-                    // On failure there is no retry. Clearing `streamingId` resets the busy
-                    // controls, and the user must reopen the conversation to resync with the
-                    // server.
-                    await Dispatcher.InvokeAsync(()=>{streamingId=null;UpdateBusy();});
-                    Alert("连接中断："+error.Message+"\n请重新打开当前对话以从服务器校验任务状态。");
-                    return;
-                }
-            }
         }
         private async Task CheckUpdate()
         {

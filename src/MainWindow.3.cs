@@ -88,7 +88,7 @@ namespace ObmeTia
 
         private async void PollTimer_Tick(object sender, EventArgs e)
         {
-            await PollTask();
+            await CheckTask();
         }
 
         private async void InputKey(object sender, KeyEventArgs e)

@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window {
    var index=conversationData.FindIndex(x=>Json.S(x,"id","")==Json.S(created,"id",""));if(index>=0)conversations.SelectedIndex=index;
   }catch(Exception e){Status(e.Message);}
  }
- async System.Threading.Tasks.Task LoadCurrent(int index){
+ async System.Threading.Tasks.Task OpenConversation(int index){
   // Bumping viewEpoch marks any in-flight load or save from the previous conversation as stale.
   // Switching is ignored while sending.
   if(sending||index<0||index>=conversationData.Count)return;CancelStream();var epoch=++viewEpoch;var localApi=api;

@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Window
         await ReloadMessages();
     }
 
-    async Task DownloadFile(Dictionary<string,object> f)
+    async Task DownloadArtifact(Dictionary<string,object> f)
     {
         var dialog = new SaveFileDialog { FileName = SafeName(Json.S(f, "name", "download")), Title = "保存文件", OverwritePrompt = true };
         if (dialog.ShowDialog(this) != true) return;
@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    async Task AccountPanel()
+    async Task Account()
     {
         var me = await api.GetAsync("/api/me");
         var window = PanelWindow("账户与服务", out StackPanel panel);
@@ -88,8 +88,8 @@ public sealed partial class MainWindow : Window
             panel.Children.Add(ActionButton("账号管理", AdminUsers));
             panel.Children.Add(ActionButton("操作日志", AuditLog));
         }
-        panel.Children.Add(ActionButton("检查客户端更新", CheckUpdates));
-        panel.Children.Add(ActionButton("关于与开源许可", AboutPanel));
+        panel.Children.Add(ActionButton("检查客户端更新", CheckUpdate));
+        panel.Children.Add(ActionButton("关于与开源许可", () => { ShowLicenses(); return Task.FromResult(0); }));
         window.ShowDialog();
     }
 

@@ -52,12 +52,12 @@ namespace ObmeTia
             w.ShowDialog();
         }
 
-        async Task PrivateLibrary()
+        async Task OpenLibrary()
         {
-            await Library("private");
+            await LoadFileLibrary("private");
         }
 
-        async Task ShowVersions(string url)
+        async Task ArtifactVersions(string url)
         {
             Dictionary<string, object> v = Json.D(await api.GetAsync(url + "/versions"));
             Window w = PanelWindow("文件版本历史", out StackPanel content);
@@ -72,7 +72,7 @@ namespace ObmeTia
             w.ShowDialog();
         }
 
-        async Task Share7(string id)
+        async Task ShareFile(string id)
         {
             Dictionary<string, object> r = await api.PostAsync("/api/transfers/" + id + "/share", new { days = 7 });
             Dictionary<string, object> f = Json.D(r["file"]);

@@ -91,7 +91,7 @@ public sealed partial class MainWindow : Window {
   } else p.Children.Add(T("此格式请下载后使用本机阅读器查看；不会自动执行生成内容。",16,FontWeights.Normal,null,0,0,0,0));
   p.Children.Add(ActionButton("下载原文件",()=>DownloadNamed(url,name))); w.ShowDialog();
  }
- async System.Threading.Tasks.Task BranchTurn(Dictionary<string,object> message,string cid,string mode){
+ async System.Threading.Tasks.Task BranchMessage(Dictionary<string,object> message,string cid,string mode){
   string text="";
   // A null result means the prompt was cancelled, so no branch is created. An empty string is
   // still sent.

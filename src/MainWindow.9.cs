@@ -26,26 +26,6 @@ void Search_TextChanged(object s, TextChangedEventArgs e) { searchDelay.Stop(); 
 /// sends.
 /// </summary>
 async void Input_KeyDown(object s, KeyEventArgs e) { if (e.Key == Key.Return && (Keyboard.Modifiers & ModifierKeys.Shift) == 0) { e.Handled = true; await SendMessage(); } }
-void Settings_Click(object s, RoutedEventArgs e) {
-    var box = new StackPanel();
-    // Copy of the open conversation's settings, taken before C(null) and assigned back to conv
-    // afterwards. It stays null when no conversation is open.
-    var selected = conv == null ? null : new Dictionary<string,object>(Json.D(conv["settings"]));
-    C(null);
-    if (selected != null) conv = selected;
-    ApplyConversationSettings();
-    model.Visibility = effort.Visibility = speed.Visibility = Visibility.Visible;
-    var verbosity = new ComboBox { ItemsSource = Forms.Texts("openAiTextVerbosityOptions"), SelectedItem = OpenAiField("defaultVerbosity", "medium") };
-    var summary = new ComboBox { ItemsSource = Forms.Texts("openAiReasoningSummaryOptions"), SelectedItem = OpenAiField("defaultReasoningSummary", "none") };
-    var net = new CheckBox { Content = "网络搜索", IsChecked = OpenAiField("enableWebSearch", b:false) };
-    var regional = new CheckBox { Content = "地区限定", IsChecked = OpenAiField("enableRegionalSearch", b:false) };
-    box.Children.Add(new TextBlock { Text = "继续此对话会使用这些设置。" }); box.Children.Add(model); box.Children.Add(effort); box.Children.Add(speed);
-    box.Children.Add(Forms.Label("文本详细程度")); box.Children.Add(verbosity); box.Children.Add(Forms.Label("推理摘要")); box.Children.Add(summary); box.Children.Add(net); box.Children.Add(regional);
-    var w = Forms.Window("对话设置", box);
-    // A WPF element can have only one parent, so the shared model, effort and speed controls are
-    // detached on close to be reused elsewhere.
-    w.Closed += delegate { box.Children.Remove(model); box.Children.Remove(effort); box.Children.Remove(speed); ApplyConversationSettings(); };
-}
 void Guarded(Button b, Func<Task> action) { b.Click += async delegate { try { await action(); } catch (Exception ex) { Status(ApiClient.DescribeError(ex)); } }; }
 /// <summary>
 /// The button stays disabled until the action ends, so repeated clicks can't start overlapping
@@ -56,26 +36,26 @@ void Menu(Button b) {
     var c = Json.D(conversations.SelectedItem); if (c == null || c.Count == 0) return;
     var id = Json.S(c, "id", "");
     var m = new ContextMenu();
-    Menu(m,"打开", async delegate { await OpenConversation(conversations.SelectedIndex); });
-    Menu(m,"重命名", async delegate {
+    AddMenu(m,"打开", async delegate { await OpenConversation(conversations.SelectedIndex); });
+    AddMenu(m,"重命名", async delegate {
         var title = Prompt("重命名", "对话名称", Json.S(c,"title",""));
         if (title != null) { await api.PostAsync("/api/conversations/" + id + "/rename", new { title = title }); await LoadConversations(); }
     });
-    Menu(m,Json.B(c, "favorite") ? "取消收藏" : "收藏", async delegate {
+    AddMenu(m,Json.B(c, "favorite") ? "取消收藏" : "收藏", async delegate {
         await api.PostAsync("/api/conversations/" + id + "/manage", new { favorite = !Json.B(c, "favorite") });
         await LoadConversations();
     });
-    Menu(m,"标签", async delegate {
+    AddMenu(m,"标签", async delegate {
         var tags = Prompt("标签", "多个标签用逗号分隔", Json.S(c, "tags", ""));
         // Splits on ASCII and full-width commas and drops empty entries, so "a,,b，c" sends
         // ["a","b","c"].
         if (tags != null) { await api.PostAsync("/api/conversations/" + id + "/manage", new { tags = tags.Split(new[] { ',', '，' }, StringSplitOptions.RemoveEmptyEntries) }); await LoadConversations(); }
     });
-    Menu(m,Json.B(c, "archived") ? "恢复" : "归档", async delegate {
+    AddMenu(m,Json.B(c, "archived") ? "恢复" : "归档", async delegate {
         await api.PostAsync("/api/conversations/" + id + "/manage", new { archived = !Json.B(c, "archived") });
         await LoadConversations();
     });
-    Menu(m,"导出 Markdown", () => DownloadNamed("/api/conversations/" + id + "/export", Json.S(c, "title", "") + ".md"));
+    AddMenu(m,"导出 Markdown", () => DownloadNamed("/api/conversations/" + id + "/export", Json.S(c, "title", "") + ".md"));
     m.PlacementTarget = b; m.IsOpen = true;
 }
 }
