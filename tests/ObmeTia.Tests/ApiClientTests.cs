@@ -40,6 +40,12 @@ namespace ObmeTia.Tests
             return Json.S(created["conversation"], "id", "");
         }
 
+        static async Task<string> SendMessage(ApiClient api, string conversationId, string content)
+        {
+            var sent = await api.PostAsync("/api/conversations/" + conversationId + "/messages", new Dictionary<string, object> { { "content", content }, { "attachments", new object[0] }, { "requestId", "desktop_" + Guid.NewGuid().ToString("N") } });
+            return Json.S(sent["task"], "request_id", "");
+        }
+
         static async Task<Dictionary<string, object>> Upload(ApiClient api, byte[] content, string extension)
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + extension);
@@ -93,8 +99,7 @@ namespace ObmeTia.Tests
             using (var api = await LogIn())
             {
                 string id = await NewConversation(api, "流式任务");
-                var sent = await api.PostAsync("/api/conversations/" + id + "/messages", new Dictionary<string, object> { { "content", "总结这份资料" }, { "attachments", new object[0] }, { "requestId", "desktop_test" } });
-                string taskId = Json.S(sent["task"], "request_id", "");
+                string taskId = await SendMessage(api, id, "总结这份资料");
                 var seen = new List<Dictionary<string, object>>();
                 await api.StreamTaskAsync(taskId, t => { seen.Add(t); return Task.FromResult(0); }, CancellationToken.None);
                 Assert.True(seen.Count > 1);
@@ -113,8 +118,7 @@ namespace ObmeTia.Tests
             using (var api = await LogIn())
             {
                 string id = await NewConversation(api, "停止任务");
-                var sent = await api.PostAsync("/api/conversations/" + id + "/messages", new Dictionary<string, object> { { "content", "长任务" }, { "attachments", new object[0] }, { "requestId", "desktop_stop" } });
-                string taskId = Json.S(sent["task"], "request_id", "");
+                string taskId = await SendMessage(api, id, "长任务");
                 await api.PostAsync("/api/tasks/" + taskId + "/stop", new Dictionary<string, object>());
                 var task = Json.D((await api.GetAsync("/api/tasks/" + taskId))["task"]);
                 Assert.True(Json.B(task, "done"));
