@@ -40,6 +40,8 @@ string NewId() => Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowe
 IResult Err(int status, string message) => Results.Json(new { error = message }, statusCode: status);
 string Str(JsonObject body, string key) => body[key] is JsonValue v && v.TryGetValue<string>(out var s) ? s : "";
 bool Bool(JsonObject body, string key) => body[key] is JsonValue v && v.TryGetValue<bool>(out var b) && b;
+long Num(JsonObject body, string key, long fallback) => body[key] is JsonValue v && v.TryGetValue<long>(out var n) ? n : fallback;
+void EndSessions(int userId) { foreach (var token in sessions.Where(s => s.Value == userId).Select(s => s.Key).ToList()) sessions.Remove(token); }
 string Route(HttpContext c, string key) => Convert.ToString(c.Request.RouteValues[key]) ?? "";
 void Audit(User who, string action) => audit.Add(DateTimeOffset.UtcNow.ToString("u") + " " + who.Name + " " + action);
 string Sha(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
@@ -104,7 +106,7 @@ Api("POST", "/api/me/password", (c, me, body) =>
     if (Str(body, "currentPassword") != me.Password) return Err(400, "当前密码错误。");
     if (Str(body, "newPassword").Length == 0) return Err(400, "新密码不能为空。");
     me.Password = Str(body, "newPassword");
-    foreach (var token in sessions.Where(s => s.Value == me.Id).Select(s => s.Key).ToList()) sessions.Remove(token);
+    EndSessions(me.Id);
     Audit(me, "修改了自己的密码");
     return Results.Json(new { ok = true });
 });
@@ -157,7 +159,7 @@ Api("POST", "/api/admin/users/{id}/disabled", (c, me, body) =>
     if (user == null) return Err(404, "账号不存在。");
     if (user.Id == me.Id) return Err(400, "不能停用当前登录的账号。");
     user.Disabled = Bool(body, "disabled");
-    if (user.Disabled) foreach (var token in sessions.Where(s => s.Value == user.Id).Select(s => s.Key).ToList()) sessions.Remove(token);
+    if (user.Disabled) EndSessions(user.Id);
     Audit(me, (user.Disabled ? "停用 " : "启用 ") + user.Name);
     return Results.Json(new { ok = true });
 });
@@ -353,7 +355,7 @@ Api("POST", "/api/conversations/{id}/branch", (c, me, body) =>
 {
     var source = Conversation(me, Route(c, "id"));
     if (source == null) return Err(404, "对话不存在。");
-    long messageId = body["messageId"] is JsonValue v && v.TryGetValue<long>(out var n) ? n : -1;
+    long messageId = Num(body, "messageId", -1);
     int index = source.Messages.FindIndex(m => m.Id == messageId);
     string mode = Str(body, "mode");
     if (index < 0) return Err(404, "消息不存在。");
@@ -429,7 +431,7 @@ StoredFile? Readable(User me, string id) => files.TryGetValue(id, out var f) && 
 Api("POST", "/api/uploads", (c, me, body) =>
 {
     string name = Str(body, "name").Trim(), relative = Str(body, "relativePath").Trim();
-    long size = body["size"] is JsonValue v && v.TryGetValue<long>(out var n) ? n : -1;
+    long size = Num(body, "size", -1);
     bool library = Bool(body, "library");
     if (name.Length == 0 || size < 0) return Err(400, "上传信息无效。");
     // The same file again, while its upload is unfinished, continues at its offset.
@@ -476,7 +478,7 @@ Api("POST", "/api/transfers/{id}/share", (c, me, body) =>
     if (Bool(body, "revoked")) file.ShareToken = null;
     else
     {
-        long days = body["days"] is JsonValue v && v.TryGetValue<long>(out var n) ? n : 0;
+        long days = Num(body, "days", 0);
         if (days <= 0) return Err(400, "有效天数无效。");
         file.ShareToken = NewId();
         file.ShareUntil = Now() + days * 86400;
@@ -507,7 +509,7 @@ Api("GET", "/api/transfer-library", (c, me, body) =>
 Api("POST", "/api/transfer-library/{id}/manage", (c, me, body) =>
 {
     if (!files.TryGetValue(Route(c, "id"), out var file) || (file.Owner != me.Id && !me.Admin)) return Err(404, "文件不存在。");
-    long revision = body["revision"] is JsonValue v && v.TryGetValue<long>(out var n) ? n : -1;
+    long revision = Num(body, "revision", -1);
     if (revision != file.Revision) return Err(409, "文件已被他人修改，请刷新后重试。");
     string action = Str(body, "action");
     if (action == "rename")
