@@ -173,11 +173,12 @@ namespace ObmeTia
         private async Task DownloadNamed(string url,string name)
         {
             // The download lands in a temporary path first. It is copied only if the user confirms
-            // a target, and it is deleted whether saved or cancelled. A failed delete is ignored.
+            // a target, and it is deleted whether saved, cancelled or failed to copy. A failed delete
+            // is ignored.
             string path=await api.DownloadAsync(url);progress.Visibility=Visibility.Collapsed;
             var sfd=new Microsoft.Win32.SaveFileDialog(){FileName=name};
-            if(sfd.ShowDialog()==true)File.Copy(path,sfd.FileName,true);
-            try{File.Delete(path);}catch{}
+            try{if(sfd.ShowDialog()==true)File.Copy(path,sfd.FileName,true);}
+            finally{try{File.Delete(path);}catch{}}
         }
         private async Task ShowTasks()
         {

@@ -73,10 +73,10 @@ public sealed partial class MainWindow : Window {
    var all=Json.A(data,"files").Select(Json.D).Where(x=>x!=null&&Json.S(x,"status","")=="completed"&&Json.S(x,"node","")=="guangzhou").ToList();
    var w=new Window{Title="选择广州节点已完成的中转文件",Owner=this,Width=560,Height=420,WindowStartupLocation=WindowStartupLocation.CenterOwner};
    var panel=new DockPanel{Margin=new Thickness(12)};var list=new ListBox{SelectionMode=SelectionMode.Extended};
-   foreach(var f in all)list.Items.Add(Json.S(f,"name","")+" · "+SizeText(Json.L(f,"size")));panel.Children.Add(list);
+   foreach(var f in all)list.Items.Add(new ListBoxItem{Content=Json.S(f,"name","")+" · "+SizeText(Json.L(f,"size"))});panel.Children.Add(list);
    var add=Btn("添加选中文件",Blue,Brushes.White);add.Margin=new Thickness(0,10,0,0);add.Click+=(_,__)=>{
-    // Items are looked up by index into all, so the list must keep the same order as all. IndexOf
-    // returns the first match, so two files with the same name and size resolve to the first one.
+    // Items are looked up by index into all, so the list must keep the same order as all. Each
+    // file has its own ListBoxItem, so two files with the same name and size stay apart.
     // Files already attached, matched by id, are not added again.
     foreach(var i in list.SelectedItems.Cast<object>().Select(x=>list.Items.IndexOf(x)))if(!attachedTransfers.Any(t=>Json.S(t,"id","")==Json.S(all[i],"id","")))attachedTransfers.Add(all[i]);w.DialogResult=true;};DockPanel.SetDock(add,Dock.Bottom);panel.Children.Add(add);
    w.Content=panel;if(w.ShowDialog()==true)UpdateFiles();

@@ -22,7 +22,7 @@ namespace ObmeTia { public sealed partial class MainWindow : Window {
     // Files are cleared only after the server accepts the message. On failure they stay, and the
     // catch blocks put the text back for a retry.
     localFiles.Clear();attachedTransfers.Clear();UpdateFiles();
-    var task=Json.D(r["task"]);activeTask=Json.S(task,"request_id","");RenderTask(task);await ReloadMessages();StreamActiveTask();
+    var task=Json.D(r["task"]);activeTask=Json.S(task,"request_id","");RenderTask(task);StreamActiveTask();await ReloadMessages();
    }catch(OperationCanceledException){if(epoch==viewEpoch){input.Text=text;Status("操作已取消。");SetBusy(false);}}catch(Exception ex){if(epoch==viewEpoch){input.Text=text;Status(ex.Message);SetBusy(false);}}finally{sending=false;conversations.IsEnabled=true;}}
   /// <summary>
   /// With no server task yet, Stop can only cancel a send still uploading.
