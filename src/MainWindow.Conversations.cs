@@ -20,7 +20,7 @@ public sealed partial class MainWindow : Window {
    conversationData=Json.A(data,"conversations").Select(Json.D).Where(x=>x!=null).ToList();
    conversations.Items.Clear();
    foreach(var c in conversationData){
-    conversations.Items.Add(new TextBlock{Text=(Json.B(c,"favorite")?"★ ":"")+Json.S(c,"title","")+"\n"+DateText(Json.L(c,"updated_at")),TextTrimming=TextTrimming.CharacterEllipsis,MaxWidth=205,Margin=new Thickness(8,7,8,7),FontSize=13,ToolTip=Json.S(c,"title","")});
+    conversations.Items.Add(new TextBlock{Text=(Json.B(c,"favorite")?"★ ":"")+Json.S(c,"title","")+"\n"+DateFromEpoch(Json.L(c,"updated_at")),TextTrimming=TextTrimming.CharacterEllipsis,MaxWidth=205,Margin=new Thickness(8,7,8,7),FontSize=13,ToolTip=Json.S(c,"title","")});
    }
   }catch(Exception e){Status(e.Message);}
  }

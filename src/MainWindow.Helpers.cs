@@ -100,8 +100,6 @@ namespace ObmeTia
             return value.ToString(unit == 0 ? "0" : "0.#") + " " + units[unit];
         }
 
-        static string DateText(long seconds) => DateFromEpoch(seconds);
-
         /// <summary>Unix seconds as local time.</summary>
         static string DateFromEpoch(long seconds) => DateTimeOffset.FromUnixTimeSeconds(seconds).LocalDateTime.ToString("yyyy-MM-dd HH:mm");
 

@@ -72,7 +72,7 @@ namespace ObmeTia
             // pending is not added twice.
             input.Drop+=(s,e)=>{if(e.Data.GetDataPresent(DataFormats.FileDrop)){foreach(var f in (string[])e.Data.GetData(DataFormats.FileDrop))if(File.Exists(f)&&!localFiles.Contains(f))localFiles.Add(f);UpdateFiles();}};
             var controls=new DockPanel();composerStack.Children.Add(controls);
-            var plus=ActionButton("＋",()=>{var menu=new ContextMenu();AddMenu(menu,"添加本地文件",()=>{PickFiles();return Task.FromResult(0);});AddMenu(menu,"从中转文件选择",PickTransfer);AddMenu(menu,"清除待发附件",()=>{localFiles.Clear();attachedTransfers.Clear();UpdateFiles();return Task.FromResult(0);});plusMenu(menu);return Task.FromResult(0);});DockPanel.SetDock(plus,Dock.Left);controls.Children.Add(plus);
+            var plus=ActionButton("＋",()=>{var menu=new ContextMenu();AddMenu(menu,"添加本地文件",()=>{PickFiles();return Task.FromResult(0);});AddMenu(menu,"从中转文件选择",PickTransfer);AddMenu(menu,"清除待发附件",()=>{localFiles.Clear();attachedTransfers.Clear();UpdateFiles();return Task.FromResult(0);});ShowMenu(menu);return Task.FromResult(0);});DockPanel.SetDock(plus,Dock.Left);controls.Children.Add(plus);
             send=ActionButton("↑ 发送",SendMessage);
             send.Background=Blue;send.Foreground=Brushes.White;DockPanel.SetDock(send,Dock.Right);controls.Children.Add(send);
             stop=ActionButton("■ 停止",StopTask);
@@ -82,7 +82,7 @@ namespace ObmeTia
             messageScroll.Content=messages;messageScroll.Padding=new Thickness(28,8,28,16);messageScroll.VerticalScrollBarVisibility=ScrollBarVisibility.Auto;right.Children.Add(messageScroll);
             messages.Children.Add(T("从哪里开始？",28,FontWeights.SemiBold,Brushes.SlateGray,15,120,0,0));
         }
-        private void plusMenu(ContextMenu menu)
+        private void ShowMenu(ContextMenu menu)
         {
             menu.PlacementTarget=input;menu.IsOpen=true;
         }
@@ -123,7 +123,7 @@ namespace ObmeTia
             AddMenu(menu,"设置标签",async()=>{var tags=Prompt("标签","用逗号分隔",string.Join(",",Array.ConvertAll(Json.A(c,"tags"),x=>x.ToString())));if(tags!=null){var values=tags.Split(',').Select(x=>x.Trim()).Where(x=>x.Length>0).ToArray();await api.PatchAsync("/conversations/"+id,new Dictionary<string,object>{{"tags",values}});c["tags"]=values;}});
             AddMenu(menu,Json.B(c,"archived")?"恢复对话":"归档对话",async()=>{var archived=!Json.B(c,"archived");await api.PatchAsync("/conversations/"+id,new Dictionary<string,object>{{"archived",archived}});c["archived"]=archived;});
             AddMenu(menu,"导出 Markdown",async()=>{var resource=await api.GetAsync("/conversations/"+id+"/export");string text=Json.S(resource,"markdown",null);if(text!=null){var sfd=new Microsoft.Win32.SaveFileDialog(){FileName=Json.S(resource,"filename","conversation.md")};if(sfd.ShowDialog()==true)File.WriteAllText(sfd.FileName,text,Encoding.UTF8);}});
-            plusMenu(menu);
+            ShowMenu(menu);
             return Task.FromResult(0);
         }
         private void SettingsDialog()
