@@ -18,8 +18,8 @@ public sealed partial class MainWindow : Window {
  async System.Threading.Tasks.Task LoadFileLibrary(string scope) {
   var r=await api.GetAsync("/api/transfer-library?scope="+scope); var w=PanelWindow("文件中转 · 广州存储",out var p);
   var actions=new WrapPanel(); p.Children.Add(actions);
-  // Each button captures its own copy of the tuple, so it opens the scope it is labelled with.
-  foreach(var b in new[]{Tuple.Create("个人文件","private"),Tuple.Create("全站共享","shared"),Tuple.Create("回收站","trash")}) { var s=b;actions.Children.Add(ActionButton(s.Item1,async()=>{await LoadFileLibrary(s.Item2);}));}
+  // Each button captures its own tuple, so it opens the scope it is labelled with.
+  foreach(var b in new[]{Tuple.Create("个人文件","private"),Tuple.Create("全站共享","shared"),Tuple.Create("回收站","trash")}) actions.Children.Add(ActionButton(b.Item1,async()=>{await LoadFileLibrary(b.Item2);}));
   actions.Children.Add(ActionButton("上传文件",async()=>{var dialog=new OpenFileDialog{Multiselect=true}; if(dialog.ShowDialog()==true)await UploadPaths(dialog.FileNames,null);}));
   actions.Children.Add(ActionButton("上传文件夹",async()=>{var f=new System.Windows.Forms.FolderBrowserDialog(); if(f.ShowDialog()==System.Windows.Forms.DialogResult.OK) await UploadPaths(Directory.GetFiles(f.SelectedPath,"*",SearchOption.AllDirectories),f.SelectedPath);}));
   // The selection belongs to this window only. A reload opens a new window with an empty list.
@@ -50,7 +50,7 @@ public sealed partial class MainWindow : Window {
    // In the trash scope this button restores the file. In every other scope it moves the file to
    // the trash.
    buttons.Children.Add(ActionButton(scope=="trash"?"恢复":"移入回收站",async()=>{await api.PostAsync("/api/transfer-library/"+id+"/manage",new{action=scope=="trash"?"restore":"delete",revision=Json.L(file,"revision",0)});await LoadFileLibrary(scope);}));
-   buttons.Children.Add(ActionButton("修改记录",async()=>{var items=Json.A(Json.D(await api.GetAsync("/api/transfer-library/"+id)),"revisions");MessageBox.Show(string.Join("\n",Array.ConvertAll(items,x=>Json.S(Json.D(x),"createdAt","")+" · "+Json.S(Json.D(x),"action",""))));}));
+   buttons.Children.Add(ActionButton("修改记录",async()=>{var items=Json.A(await api.GetAsync("/api/transfer-library/"+id),"revisions");MessageBox.Show(string.Join("\n",Array.ConvertAll(items,x=>Json.S(x,"createdAt","")+" · "+Json.S(x,"action",""))));}));
    if(Json.B(file,"canPublish")) { buttons.Children.Add(ActionButton(Json.B(file,"is_shared")?"取消全站共享":"全站共享",async()=>{await api.PostAsync("/api/files/"+id+(Json.B(file,"is_shared")?"/unshare":"/share"),new{});await LoadFileLibrary(scope);})); buttons.Children.Add(ActionButton("外部分享链接",async()=>{if(MessageBox.Show(w,"生成7天有效、无需登录的下载链接？","外部分享",MessageBoxButton.OKCancel)!=MessageBoxResult.OK)return; await ShareFile(id);})); }
   }
   // The placeholder appears only when the response has no files.

@@ -20,7 +20,7 @@ namespace ObmeTia
                 loginError.Text = "正在登录…";
                 try
                 {
-                    Uri origin = UriSafety.ParseOrigin(Convert.ToString(server.Text));
+                    Uri origin = UriSafety.ParseOrigin(server.Text);
                     // The previous client is disposed before a new one is built for the server
                     // entered now.
                     if (api != null) { api.Dispose(); }

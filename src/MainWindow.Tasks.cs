@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
-using Forms = System.Windows.Forms.Clipboard;
 
 namespace ObmeTia
 {

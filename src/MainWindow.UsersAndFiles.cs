@@ -15,7 +15,7 @@ namespace ObmeTia
     {
         async Task AdminUsers()
         {
-            Dictionary<string, object> u = Json.D(await api.GetAsync("/api/admin/users"));
+            Dictionary<string, object> u = await api.GetAsync("/api/admin/users");
             Window w = PanelWindow("账号管理", out StackPanel content);
             content.Children.Add(ActionButton("创建账号", async () =>
             {
@@ -59,7 +59,7 @@ namespace ObmeTia
 
         async Task ArtifactVersions(string url)
         {
-            Dictionary<string, object> v = Json.D(await api.GetAsync(url + "/versions"));
+            Dictionary<string, object> v = await api.GetAsync(url + "/versions");
             Window w = PanelWindow("文件版本历史", out StackPanel content);
             foreach (object item in Json.A(v, "versions"))
             {

@@ -45,9 +45,8 @@ static class RichMessage
                 string lang = s.Substring(3).Trim(), code = ""; while (++n < lines.Length && !lines[n].StartsWith("```")) code += lines[n] + "\n";
                 var box = new StackPanel { Background = new SolidColorBrush(Color.FromRgb(246, 247, 249)) };
                 var b = new Button { Content = (lang.Length == 0 ? "代码" : lang) + " · 复制", HorizontalAlignment = HorizontalAlignment.Right, Padding = new Thickness(8, 3, 8, 3) };
-                // The code is copied into its own local so the handler keeps this block's text.
                 // Clipboard errors are swallowed so a failed copy cannot crash the UI.
-                string copied = code; b.Click += (_, _) => { try { Clipboard.SetText(copied); } catch { } };
+                b.Click += (_, _) => { try { Clipboard.SetText(code); } catch { } };
                 box.Children.Add(b);
                 var cdoc = new FlowDocument
                 {
@@ -123,7 +122,7 @@ static class RichMessage
             toc.Inlines.Add(new Bold(new Run("目录\n")));
             // The link text is the heading's rendered text, so inline markup such as ** is already
             // gone.
-            foreach (var h in headings) { var target = h; var a = new Hyperlink(new Run(new TextRange(h.ContentStart, h.ContentEnd).Text.Trim())); a.Click += (_, _) => target.BringIntoView(); toc.Inlines.Add(a); toc.Inlines.Add(new LineBreak()); }
+            foreach (var h in headings) { var a = new Hyperlink(new Run(new TextRange(h.ContentStart, h.ContentEnd).Text.Trim())); a.Click += (_, _) => h.BringIntoView(); toc.Inlines.Add(a); toc.Inlines.Add(new LineBreak()); }
             doc.Blocks.InsertBefore(doc.Blocks.FirstBlock, toc);
         }
         return new FlowDocumentScrollViewer { Document = doc, IsToolBarVisible = false, IsSelectionEnabled = true, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, Background = Brushes.Transparent, Focusable = true };
